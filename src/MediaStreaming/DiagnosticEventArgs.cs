@@ -1,0 +1,11 @@
+namespace AcsCore.MediaStreaming {
+    using System;
+
+    public class DiagnosticEventArgs : EventArgs {
+        public DiagnosticEventArgs(DiagnosticInfo information) {
+            this.Information = information;
+        }
+
+        public DiagnosticInfo Information { get; }
+    }
+}
