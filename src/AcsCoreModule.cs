@@ -1,3 +1,5 @@
+using AcsCore.MediaFileFormat;
+using AcsCore.MediaFileFormat.Private;
 using AcsCore.MediaStreaming.Alarms.Translation;
 using Autofac;
 using LogTranslation;
@@ -12,6 +14,8 @@ namespace AcsCore
         /// <inheritdoc />
         protected override void Load(ContainerBuilder builder)
         {
+            builder.RegisterType<StoredFrameConversionService>().As<IStoredFrameConversionService>();
+            builder.RegisterType<MediaFileFormatHandler>().As<IMediaFileFormatHandler>();
             builder.RegisterType<StreamAlarmLogKeyTranslator>().As<ILogKeyTranslator>();
         }
     }

@@ -323,15 +323,15 @@ namespace AcsCore.MediaFileFormat.Private
 
         private static void ThrowIfInvalidChecksum(StoredMediaFrame storedMediaFrame, byte[] data)
         {
-            // Frames without a checksum are accepted without verification. Only an Invalid result
-            // is rejected; other verification results pass.
+            // Frames without a checksum are accepted without verification. A Corrupted result is
+            // rejected; other verification results pass.
             if (storedMediaFrame.Checksum.HasValue)
             {
                 var result = SimpleChecksumDigitalSignature.VerifyDigitalSignature(
                     data,
                     storedMediaFrame.Time,
                     storedMediaFrame.Checksum.Value);
-                if (result == DigitalSignatureResult.Invalid)
+                if (result == DigitalSignatureResult.Corrupted)
                     throw new GeneralMediaException("Found invalid digital signature.");
             }
         }
