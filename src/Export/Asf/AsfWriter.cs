@@ -230,7 +230,9 @@ namespace AcsCore.Export.Asf
                 case MajorFormat.Audio:
                     WriteAudio(mediaFrame);
                     break;
-                // Status frames carry no samples and are skipped without error.
+                // Gap and status frames carry no samples and are skipped without error; a gap may
+                // still have fixed time zero as the first content frame.
+                case MajorFormat.Gap:
                 case MajorFormat.Alert:
                 case MajorFormat.Connected:
                 case MajorFormat.Disconnected:
