@@ -65,7 +65,7 @@ namespace Axis.MediaStreaming
                 {
                     if (reader.ReadUInt32() != FormatMarker)
                     {
-                        throw new InvalidDataException("Not a media type list.");
+                        throw new MediaExceptions.ParseMediaException("Not a media type list.");
                     }
 
                     var count = reader.ReadInt32();
