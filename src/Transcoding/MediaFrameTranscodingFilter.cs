@@ -41,7 +41,7 @@ namespace AcsCore.Transcoding
         #region Constructors
 
         /// <summary>
-        /// A null transcoding configuration makes the filter pass video and headers through
+        /// A null transcoding configuration makes the filter pass headers, video and audio through
         /// unchanged.
         /// </summary>
         public MediaFrameTranscodingFilter(IAxisMediaTypeService axisMediaTypeService, DateTime startTime, TranscodingConfiguration transcodingConfiguration)
@@ -82,8 +82,8 @@ namespace AcsCore.Transcoding
         #region IWriteFilter<MediaFrame>
 
         /// <summary>
-        /// Frames are routed by major format; without a configuration, media type and video frames
-        /// pass through unchanged.
+        /// Frames are routed by major format; without a configuration, media type, video and audio
+        /// frames pass through unchanged.
         /// </summary>
         public void Write(MediaFrame mediaItem)
         {
@@ -102,7 +102,11 @@ namespace AcsCore.Transcoding
                     if (transcodingConfiguration != null)
                         InitializeVideoProcessing(frame);
                     else
+                    {
+                        // The header that passed through describes the audio, so audio may follow.
                         output.Write(frame);
+                        isMediaTypeSent = true;
+                    }
                     break;
                 case MajorFormat.Video:
                     if (transcodingConfiguration != null)
