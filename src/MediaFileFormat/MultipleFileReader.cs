@@ -261,8 +261,7 @@ namespace AcsCore.MediaFileFormat
                 requestedStartPosition = startPosition;
                 currentStartTime = startTime;
                 // A null stop time, or MaxValue, keeps the previous stop time. After EndStreaming
-                // that previous value is MinValue, so the next stream ends at its first timed
-                // frame unless a stop time is given.
+                // that previous value is unbounded again.
                 if (stopTime.HasValue && stopTime < DateTime.MaxValue)
                 {
                     currentStopTime = stopTime.Value;
@@ -386,7 +385,7 @@ namespace AcsCore.MediaFileFormat
                 return MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfMediaRecording);
             }
 
-            if (mediaFrame.MajorFormat == MajorFormat.MediaInformation)
+            if (mediaFrame.MajorFormat == MajorFormat.MediaType)
             {
                 currentMediaType = mediaFrame;
             }
@@ -441,7 +440,7 @@ namespace AcsCore.MediaFileFormat
                 }
 
                 var mediaTypeFrame = fileFormatReader.Read();
-                // A continued file must begin with a media information frame equal to the one last
+                // A continued file must begin with a media type frame equal to the one last
                 // seen. Any difference ends the stream rather than mixing formats in one playback.
                 if (!currentMediaType.Equals(mediaTypeFrame))
                 {
@@ -476,8 +475,8 @@ namespace AcsCore.MediaFileFormat
         }
 
         /// <summary>
-        /// This is shared by the end and abort paths. Both close the files, reset to Stopped and
-        /// set both times to MinValue.
+        /// This is shared by the end and abort paths. Both close the files, reset to Stopped, set
+        /// the start time to MinValue and make the stop time unbounded again, as after construction.
         /// </summary>
         private void InternalEndStreaming()
         {
@@ -488,7 +487,7 @@ namespace AcsCore.MediaFileFormat
                 CloseFileReaders();
                 state = State.Stopped;
                 currentStartTime = DateTime.MinValue;
-                currentStopTime = DateTime.MinValue;
+                currentStopTime = DateTime.MaxValue.ToUniversalTime();
             }
         }
 
