@@ -96,6 +96,10 @@ namespace AcsCore.MediaStreaming {
 
         private int ReadWhenEmptyDataArray(byte[] buffer, int offset, int count) {
             var intDataSpan = this.input.Read(IntSize);
+            if (intDataSpan.Length < IntSize) {
+                return 0;
+            }
+
             var size = System.BitConverter.ToUInt32(intDataSpan.ToByteArray(), 0);
 
             var dataSpan = this.input.Read(size);

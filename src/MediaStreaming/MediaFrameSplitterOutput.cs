@@ -232,6 +232,8 @@ namespace AcsCore.MediaStreaming
                 {
                     // Marks the output aborted so writes stop once the semaphore is gone.
                     aborted = true;
+                    // Cancels before disposing so a blocked Read wakes, as after Abort.
+                    cts?.Cancel();
 
                     frameSemaphore?.Dispose();
                     frameSemaphore = null;
@@ -273,8 +275,7 @@ namespace AcsCore.MediaStreaming
                 // signalled, so a cancelled read never goes on to dequeue.
                 case int _ when cts.IsCancellationRequested:
                     // If cts is cancelled, wait handle will be signaled and waiting has to be aborted.
-                    // If semaphore is closed, handle is also signaled. This has to be done, since
-                    // the semaphore can be closed from different threads.
+                    // Closing the semaphore signals nothing, so Dispose cancels cts before closing it.
                     Log.Debug("Waiting for new frame was cancelled");
                     // An overflow may have been the reason the wait was cancelled, so it is
                     // reported before returning.

@@ -53,6 +53,22 @@ namespace AcsCore.Tests
         }
 
         [Fact]
+        public void StopWritesQueuedFramesAndARestartedWriterStartsWithAnEmptyQueue()
+        {
+            var writer = this.Start();
+            Write(writer, "M V0");
+            Assert.Equal(new[] { "BeginRecord " + Hex(MediaType.GetData()), Sample(1, 0, "V0"), "EndRecording" }, this.StopAndRead(writer));
+
+            // A media type alone fixes no time zero, so it is still queued when this recording stops.
+            writer.Start();
+            Write(writer, "M");
+            Assert.Throws<ArgumentException>(writer.Stop);
+            writer.Start();
+            Write(writer, "M V10");
+            Assert.Equal(new[] { "BeginRecord " + Hex(MediaType.GetData()), Sample(1, 0, "V10"), "EndRecording" }, this.StopAndRead(writer));
+        }
+
+        [Fact]
         public void WritesExportAttributesAndSignaturePassword()
         {
             var table = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();

@@ -129,13 +129,22 @@ namespace AcsCore.Tests
             Assert.Null(output.Read());
         }
 
-        [Fact]
-        public async Task AbortWakesBlockedReader()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task AbortOrDisposeWakesBlockedReader(bool disposeSplitter)
         {
             var output = this.Output(timeoutSeconds: 60);
             var read = Task.Run(() => output.Read());
             Thread.Sleep(100);
-            output.AbortStreaming();
+            if (disposeSplitter)
+            {
+                this.splitter.Dispose();
+            }
+            else
+            {
+                output.AbortStreaming();
+            }
 
             Assert.Null(await Within30Seconds(read));
         }

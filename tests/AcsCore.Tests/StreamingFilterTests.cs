@@ -57,6 +57,20 @@ namespace AcsCore.Tests
         }
 
         [Fact]
+        public void DecryptionReadsZeroAtTheEndOfTheData()
+        {
+            var aes = new AesEncryptionService();
+            var sink = new Sink();
+            new ByteArrayEncryptionFilter(aes, Key) { Output = sink }.Write(new byte[] { 1, 2, 3 });
+            var decryption = new ByteArrayDecryptionFilter(aes, Key) { Input = new ByteSource(sink.Bytes.ToArray()) };
+            decryption.Start();
+            var buffer = new byte[8];
+
+            Assert.Equal(3, decryption.Read(buffer, 0, 8));
+            Assert.Equal(0, decryption.Read(buffer, 0, 8));
+        }
+
+        [Fact]
         public void EncryptionWrapsOutputFailuresAndDecryptionNeedsInput()
         {
             var sink = new Sink { OnWrite = () => throw new IOException("disk") };

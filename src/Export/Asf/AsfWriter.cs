@@ -134,6 +134,7 @@ namespace AcsCore.Export.Asf
             mediaTypeFrame = null;
             lastVideoTime = null;
             lastAudioTime = null;
+            frameQueue.Clear();
         }
 
         public void Stop()
@@ -149,6 +150,12 @@ namespace AcsCore.Export.Asf
             // The state changes before EndRecording, so a second Stop is ignored even if
             // finalizing throws.
             state = State.Stopped;
+
+            // Frames still queued behind the first content frame are written before the file ends.
+            if (IsStreamStartTimeSet())
+            {
+                WriteFrameQueue();
+            }
 
             log.Debug("FileWriter end record");
             try
