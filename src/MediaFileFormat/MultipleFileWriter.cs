@@ -182,7 +182,6 @@ namespace AcsCore.MediaFileFormat
         {
             ThrowIfDisposed();
             log.Debug("Start");
-            recordingStreamProvider.RenewalRequested += OnRecordingStreamProviderOnRenewalRequested;
 
             lock (syncRoot)
             {
@@ -190,6 +189,7 @@ namespace AcsCore.MediaFileFormat
                 {
                     throw new InvalidOperationException("Cannot start when state is " + state);
                 }
+                recordingStreamProvider.RenewalRequested += OnRecordingStreamProviderOnRenewalRequested;
                 // Clear state first in order to allow for a single instance of MultipleFileWriter to be used
                 //   recording consecutively, @see BREACI-941
                 mediaTypeFrame = null;
@@ -235,6 +235,7 @@ namespace AcsCore.MediaFileFormat
                 return;
             }
             log.Debug("Disposing");
+            recordingStreamProvider.RenewalRequested -= OnRecordingStreamProviderOnRenewalRequested;
             if (mediaBinaryWriter != null)
             {
                 try
@@ -373,7 +374,7 @@ namespace AcsCore.MediaFileFormat
             {
                 log.Warn("Breaking index and media files without receiving a " +
                          $"video sync point for {fileFormatWriter.FileWriterId}");
-                StopFileWriters();
+                EndCurrentStream();
                 throw new GeneralMediaException("Must break index and media files without receiving a video sync point.");
             }
         }

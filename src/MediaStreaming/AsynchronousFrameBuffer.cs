@@ -119,6 +119,8 @@ namespace AcsCore.MediaStreaming {
             this.buffer = null;
 
             this.outputThreadStoppedEvent.WaitOne();
+            this.outputThreadStoppedEvent.Dispose();
+            this.outputThreadStoppedEvent = null;
 
             this.log.Info("Stop output");
             this.output.Stop();
@@ -168,12 +170,13 @@ namespace AcsCore.MediaStreaming {
             }
             catch (MediaException e) {
                 this.log.Warn("Exception in output thread: {0}", e);
-                this.buffer.Cancel();
 
                 lock (this.lockObject) {
                     this.isStopping = false;
                     this.outputException = e;
                 }
+
+                this.buffer.Cancel();
             }
             catch (Exception e) when (e.IsNotFatal()) {
                 lock (this.lockObject) {

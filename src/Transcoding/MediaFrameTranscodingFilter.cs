@@ -192,6 +192,9 @@ namespace AcsCore.Transcoding
 
             try
             {
+                // The encoder is set last, so without it the setup failed.
+                if (frameEncoder == null)
+                    throw new GeneralMediaException("Transcoding is not set up.");
                 frameDecoder.ProcessFrame(mediaFrame);
                 // The decoder may hold frames back, so no output for an input frame is normal and
                 // the frame is skipped.

@@ -60,7 +60,7 @@ namespace AcsCore.Tests
         }
 
         [Fact]
-        public void EndOfStreamEndsStreamAndMustSplitWithoutSyncPointThrows()
+        public void EndOfStreamAndMustSplitWithoutSyncPointEndTheStream()
         {
             using (var provider = new TestRecordingStreamProvider())
             using (var writer = NewWriter(provider, new SizeSplittingStrategy(300, 350)))
@@ -71,11 +71,17 @@ namespace AcsCore.Tests
                 Assert.Equal(1, provider.ResetCount);
                 Write(writer, MediaType(), Video(100, true), Video(140, false));
                 Assert.Throws<GeneralMediaException>(() => writer.Write(Video(180, false)));
+                // The forced split ended the stream, so the next one starts with a media type.
+                Assert.Throws<GeneralMediaException>(() => writer.Write(Video(200, true)));
+                Write(writer, MediaType(), Video(220, true));
+                writer.Stop();
 
                 AssertFile(provider, 0, MediaType(), Video(0, true), Audio(10));
                 AssertFile(provider, 1, MediaType(), Video(100, true), Video(140, false));
+                AssertFile(provider, 2, MediaType(), Video(220, true));
                 Assert.Equal(new[] { "started 1 @0 True 640x480 Mjpeg G711 ", "stopped 1 @10", "closed 1", "stream closed @10",
-                    "started 2 @100 True 640x480 Mjpeg G711 ", "stopped 2 @140", "closed 2" }, log);
+                    "started 2 @100 True 640x480 Mjpeg G711 ", "stopped 2 @140", "closed 2", "stream closed @140",
+                    "started 3 @220 True 640x480 Mjpeg G711 ", "stopped 3 @220", "closed 3", "stream closed @220" }, log);
             }
         }
 

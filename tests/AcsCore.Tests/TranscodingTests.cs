@@ -153,11 +153,10 @@ namespace AcsCore.Tests
         [Theory]
         [InlineData(false, "Unable to setup transcoding")]
         [InlineData(true, "Unable to write transcoded video frame")]
-        public void FailuresAreLoggedAndNothingIsWritten(bool withVideo, string message)
+        public void FailuresAreLoggedAndNothingIsWritten(bool headerWithVideo, string message)
         {
-            var input = withVideo
-                ? new[] { MjpegStream(0)[0], new MediaFrame(MajorFormat.Video, true, false, T0, new byte[] { 1, 2, 3 }) }
-                : new[] { Service.CreateMediaTypeFrame(Audio) };
+            var video = new MediaFrame(MajorFormat.Video, true, false, T0, new byte[] { 1, 2, 3 });
+            var input = new[] { headerWithVideo ? MjpegStream(0)[0] : Service.CreateMediaTypeFrame(Audio), video };
             var log = new StringWriter();
             var listener = new TextWriterTraceListener(log);
             Trace.Listeners.Add(listener);
