@@ -10,7 +10,7 @@ namespace AcsCore.MediaFileFormat
             uint checksum = 0;
             if (mediaFrame != null)
             {
-                checksum = CalculateChecksum((long)mediaFrame.Data.Length, checksum);
+                checksum = CalculateChecksum(mediaFrame.Data.Length, checksum);
                 checksum = CalculateChecksum(mediaFrame.StartTime.Ticks, checksum);
             }
             return checksum;
@@ -46,8 +46,8 @@ namespace AcsCore.MediaFileFormat
             for (int i = 0; i < 4; i++)
             {
                 int shift = i * 8;
-                var fourBits = (uint) ((val & (0xff << shift)) >> shift);
-                checksum = ((checksum << 1) | fourBits) ^ checksum;
+                var byteValue = (uint) ((val & (0xff << shift)) >> shift);
+                checksum = ((checksum << 1) | byteValue) ^ checksum;
             }
             return checksum;
         }
@@ -57,8 +57,8 @@ namespace AcsCore.MediaFileFormat
             for (int i = 0; i < 4; i++)
             {
                 int shift = i * 8;
-                var fourBits = (uint) (startTimeTicks & (uint) (0xff << shift)) >> shift;
-                checksum = ((checksum << 1) | fourBits) ^ checksum;
+                var byteValue = (uint) (startTimeTicks & (uint) (0xff << shift)) >> shift;
+                checksum = ((checksum << 1) | byteValue) ^ checksum;
             }
             return checksum;
         }

@@ -58,9 +58,8 @@ namespace AcsCore.MediaFileFormat.Metadata
             }
 
             // For example, 200 bytes of XML give 4 + 1 + 8 + 4 + 200 = 217 bytes.
-            int wroteByteCount = MajorFormatByteCount + IsSyncPointByteCount + TimestampByteCount
-                                 + DataLengthByteCount + (int)frame.Data.Length;
-            return wroteByteCount;
+            return MajorFormatByteCount + IsSyncPointByteCount + TimestampByteCount
+                   + DataLengthByteCount + frame.Data.Length;
         }
 
         /// <summary>
@@ -106,7 +105,7 @@ namespace AcsCore.MediaFileFormat.Metadata
                 byte[] data = reader.ReadBytes((int)dataLength);
                 // The frame is built before the length check; a short read at end of stream is
                 // rejected below, before the frame is returned.
-                frame = new MediaFrame(majorFormat, isSyncPoint, false, timeStamp, (DataSpan)data);
+                frame = new MediaFrame(majorFormat, isSyncPoint, false, timeStamp, data);
 
             }
             catch (IOException e)
