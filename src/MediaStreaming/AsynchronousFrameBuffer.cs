@@ -142,15 +142,15 @@ namespace AcsCore.MediaStreaming {
 
         public FilterInfo GetFilterInfo() {
             return new FilterInfo(
-                $"{nameof(AsynchronousFrameBuffer)}",
+                nameof(AsynchronousFrameBuffer),
                 this.GetHashCode(),
                 new Dictionary<string, string> {
                     {
-                        $"{nameof(this.maxNumberFrames)}", $"{this.maxNumberFrames}"
+                        nameof(this.maxNumberFrames), $"{this.maxNumberFrames}"
                     }, {
-                        $"{nameof(this.frameBufferTimeout)}", $"{this.frameBufferTimeout}"
+                        nameof(this.frameBufferTimeout), $"{this.frameBufferTimeout}"
                     }, {
-                        $"{nameof(this.doFlushOnStop)}", $"{this.doFlushOnStop}"
+                        nameof(this.doFlushOnStop), $"{this.doFlushOnStop}"
                     }
                 },
                 new[] {this.Output.GetFilterInfo()});
@@ -226,8 +226,8 @@ namespace AcsCore.MediaStreaming {
         }
 
         private void FlushRemainingFrames() {
-            foreach (var frames in this.buffer.GetAllFrames()) {
-                this.WriteToOutput(frames);
+            foreach (var frame in this.buffer.GetAllFrames()) {
+                this.WriteToOutput(frame);
             }
         }
 

@@ -71,7 +71,7 @@ namespace AcsCore.MediaStreaming {
 
         public FilterInfo GetFilterInfo() {
             return new FilterInfo(
-                $"{nameof(ByteArrayDecryptionFilter)}",
+                nameof(ByteArrayDecryptionFilter),
                 this.GetHashCode(),
                 new[] {this.Input.GetFilterInfo()});
         }

@@ -61,11 +61,11 @@ namespace AcsCore.MediaStreaming {
                 });
         }
 
-        public void Write(DataSpan mediaItem) => mediaItem.WriteTo(new System.Action<ByteArraySpan>(this.Write));
+        public void Write(DataSpan mediaItem) => mediaItem.WriteTo(this.Write);
 
         public FilterInfo GetFilterInfo() {
             return new FilterInfo(
-                $"{nameof(ByteArrayEncryptionFilter)}",
+                nameof(ByteArrayEncryptionFilter),
                 this.GetHashCode(),
                 new[] {this.Output.GetFilterInfo()});
         }
