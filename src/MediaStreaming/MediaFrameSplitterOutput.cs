@@ -93,14 +93,12 @@ namespace AcsCore.MediaStreaming
 
         public bool TryWrite(MediaFrame frame)
         {
-            // Taken before the new frame is added, so the overflow check sees the current count
-            // plus the incoming frame's bytes.
-            uint filteredFrameCount = (uint)this.FrameCount;
-
             if (aborted || disconnected)
                 return false;
 
-            if (isBufferOverflown(filteredFrameCount, (ulong)(FrameSize + frame.Data.Length)))
+            // Checked before the new frame is added, so it sees the current count plus the
+            // incoming frame's bytes.
+            if (isBufferOverflown((uint)this.FrameCount, (ulong)(FrameSize + frame.Data.Length)))
             {
                 // Overflow is sticky: every later write is refused and the next Read throws.
                 hasBufferOverflown = true;

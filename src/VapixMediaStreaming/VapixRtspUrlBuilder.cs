@@ -1,6 +1,7 @@
 using Axis.Core.Contracts;
 using Axis.Core.Logging;
 using Axis.MediaStreaming;
+using Axis.MediaStreaming.MediaExceptions;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -92,7 +93,7 @@ namespace AcsCore.VapixMediaStreaming
             if (camera.FirmwareGeneration == null)
             {
                 // We have no information about the firmware version. new or old format.
-                Log.Warn($"Unknown firmware version");
+                Log.Warn("Unknown firmware version");
                 return true;
             }
 
@@ -115,7 +116,7 @@ namespace AcsCore.VapixMediaStreaming
                        videoConfiguration.Source.VideoViewIndex + 1));
             }
 
-            throw new Axis.MediaStreaming.MediaExceptions.GeneralMediaException("The Vapix 2 RTSP URL type can only be used with MPEG-4");
+            throw new GeneralMediaException("The Vapix 2 RTSP URL type can only be used with MPEG-4");
         }
 
         private static Uri GetAxisMediaUrl(VapixMediaStreamConfiguration configuration, AxisCamera camera)
@@ -266,7 +267,7 @@ namespace AcsCore.VapixMediaStreaming
                 else
                 {
                     // Negative rates and NaN both land here and throw.
-                    throw new Axis.MediaStreaming.MediaExceptions.GeneralMediaException(
+                    throw new GeneralMediaException(
                         $"Invalid target frame rate requested: {configuration.TargetFrameRate}");
                 }
 
@@ -298,7 +299,7 @@ namespace AcsCore.VapixMediaStreaming
                     // ignored.
                     case VideoEncoding.Mjpeg:
                     case VideoEncoding.Mpeg4:
-                        throw new Axis.MediaStreaming.MediaExceptions.GeneralMediaException("Video key frame interval cannot be set for video encoding "
+                        throw new GeneralMediaException("Video key frame interval cannot be set for video encoding "
                             + VideoEncodingConverter.ToText(encodingConfiguration.Encoding) + ". Use VapixMediaConfiguration.DefaultVideoKeyFrameInterval.");
                     case VideoEncoding.H264:
                     case VideoEncoding.H265:
@@ -306,7 +307,7 @@ namespace AcsCore.VapixMediaStreaming
                         return;
                     // Jpeg with an interval set also reaches this branch and throws.
                     default:
-                        throw new Axis.MediaStreaming.MediaExceptions.GeneralMediaException(
+                        throw new GeneralMediaException(
                             $"Unknown video encoding: {encodingConfiguration.Encoding}");
                 }
             }
